@@ -1,5 +1,4 @@
 using JetBrains.Application.BuildScript.Application.Zones;
-using JetBrains.DataFlow;
 using JetBrains.dotTrace.Reporter.Descriptors;
 
 namespace JetBrains.dotTrace.Reporter

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using JetBrains.DotTrace.DalInterface.Timeline;
 using JetBrains.dotTrace.Reporter.ReporterOptions.Interfaces;
 using JetBrains.Util;
 using JetBrains.Util.CommandLineMapper;

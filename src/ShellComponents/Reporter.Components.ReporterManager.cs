@@ -9,8 +9,6 @@ using System.Xml;
 using JetBrains.Annotations;
 using JetBrains.Application;
 using JetBrains.Application.Parts;
-using JetBrains.Common.Util.Metadata;
-using JetBrains.Common.Util.Units;
 using JetBrains.DotTrace.Dal.Interface;
 using JetBrains.DotTrace.DalInterface.Performance;
 using JetBrains.DotTrace.DalInterface.Performance.CallTree;
@@ -20,7 +18,6 @@ using JetBrains.dotTrace.Snapshot.Performance.Interface.Section.CallTreeHeaderIn
 using JetBrains.dotTrace.SnapshotsManagement;
 using JetBrains.dotTrace.SnapShotApi.Performance;
 using JetBrains.dotTrace.SnapShotApi.Signatures;
-using JetBrains.HabitatDetector;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
 using JetBrains.Profiler;
