@@ -43,7 +43,7 @@ namespace JetBrains.dotTrace.Reporter.Tests
     }
 
     [Fact]
-    public void Report_WritesMatchingFunctionsWithTheirCallStacks()
+    public void ReportWritesMatchingFunctionsWithTheirCallStacks()
     {
       using (var sandbox = new ReporterSandbox())
       {
@@ -61,7 +61,7 @@ namespace JetBrains.dotTrace.Reporter.Tests
     }
 
     [Fact]
-    public void Compare_WritesFirstSnapshotMinusSecond()
+    public void CompareWritesFirstSnapshotMinusSecond()
     {
       using (var sandbox = new ReporterSandbox())
       {
@@ -77,7 +77,7 @@ namespace JetBrains.dotTrace.Reporter.Tests
     }
 
     [Fact]
-    public void Report_MergesSeveralSnapshotsByCallPath()
+    public void ReportMergesSeveralSnapshotsByCallPath()
     {
       using (var sandbox = new ReporterSandbox())
       {
@@ -96,7 +96,7 @@ namespace JetBrains.dotTrace.Reporter.Tests
     }
 
     [Fact]
-    public void RecursiveCall_AddsItsTotalTimeOnce()
+    public void RecursiveCallAddsItsTotalTimeOnce()
     {
       using (var sandbox = new ReporterSandbox())
       {
@@ -119,7 +119,7 @@ namespace JetBrains.dotTrace.Reporter.Tests
     }
 
     [Fact]
-    public void CallStacks_ArePrintedAsThePatternAsks()
+    public void CallStacksArePrintedAsThePatternAsks()
     {
       using (var sandbox = new ReporterSandbox())
       {
@@ -148,7 +148,7 @@ namespace JetBrains.dotTrace.Reporter.Tests
     }
 
     [Fact]
-    public void Options_ShapeTheReport()
+    public void OptionsShapeTheReport()
     {
       using (var sandbox = new ReporterSandbox())
       {
@@ -174,7 +174,7 @@ namespace JetBrains.dotTrace.Reporter.Tests
     }
 
     [Fact]
-    public void Sampling_CountsSamplesAndIsNotMixedWithTracing()
+    public void SamplingCountsSamplesAndIsNotMixedWithTracing()
     {
       using (var sandbox = new ReporterSandbox())
       {
@@ -198,7 +198,7 @@ namespace JetBrains.dotTrace.Reporter.Tests
     }
 
     [Fact]
-    public void InvalidInputFiles_AreRefused()
+    public void InvalidInputFilesAreRefused()
     {
       using (var sandbox = new ReporterSandbox())
       {
