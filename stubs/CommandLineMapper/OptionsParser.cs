@@ -125,11 +125,19 @@ namespace JetBrains.Util.CommandLineMapper.Impl
       var chosen = group.Types.FirstOrDefault(type => HasRequired(type, true)) ?? group.Types.FirstOrDefault(type => HasRequired(type, false));
       if (chosen == null && group.IsRequired)
       {
-        var switches = group.Types.SelectMany(OptionFields).Select(field => field.GetCustomAttribute<OptionAttribute>())
-          .Where(option => option.IsRequired && option.Position == null).Select(OptionText);
-        throw new CommandLineException("Missing " + group.Name + ": " + string.Join(" or ", switches));
+        throw new CommandLineException("Missing " + group.Name + ": " + string.Join(" or ", SwitchesOf(group).Select(OptionText)));
       }
       return chosen;
+    }
+
+    /// <summary>
+    /// The required keyed options of the group's types, such as the old style's reporting and compare
+    /// modes.
+    /// </summary>
+    public static IEnumerable<OptionAttribute> SwitchesOf(ImplicitGroupAttribute group)
+    {
+      return group.Types.SelectMany(OptionFields).Select(field => field.GetCustomAttribute<OptionAttribute>())
+        .Where(option => option.IsRequired && option.Position == null);
     }
 
     private bool HasRequired(Type type, bool withPositional)

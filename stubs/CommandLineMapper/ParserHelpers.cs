@@ -74,15 +74,12 @@ namespace JetBrains.Util.CommandLineMapper.Impl
     }
 
     /// <summary>
-    /// The required keyed options of the style's implicit groups, such as the old style's reporting and
-    /// compare modes.
+    /// The names of the switches of the style's implicit groups.
     /// </summary>
     private static IEnumerable<string> ModeSwitches(Type style)
     {
       return OptionsParser.AllFields(style).Select(field => field.GetCustomAttribute<ImplicitGroupAttribute>())
-        .Where(group => group != null).SelectMany(group => group.Types).SelectMany(OptionsParser.OptionFields)
-        .Select(field => field.GetCustomAttribute<OptionAttribute>())
-        .Where(option => option.IsRequired && option.Position == null).SelectMany(OptionsParser.NamesOf);
+        .Where(group => group != null).SelectMany(OptionsParser.SwitchesOf).SelectMany(OptionsParser.NamesOf);
     }
 
     /// <summary>

@@ -12,6 +12,7 @@ using JetBrains.Application.Parts;
 using JetBrains.Diagnostics;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
+using JetBrains.Util.Console;
 using JetBrains.Util.Logging;
 
 namespace JetBrains.Application.Environment
@@ -227,14 +228,14 @@ namespace JetBrains.Application.Hosting
       public void Info(string format, params object[] args)
       {
         var message = string.Format(format, args);
-        Console.Out.WriteLine(message);
+        OutputUtil.WriteLineOutput(message);
         LogManager.Instance.Log(LoggingLevel.INFO, message);
       }
 
       public void Error(string message)
       {
         HasErrors = true;
-        Console.Error.WriteLine(message);
+        OutputUtil.WriteLineError(message);
         LogManager.Instance.Log(LoggingLevel.ERROR, message);
       }
 
