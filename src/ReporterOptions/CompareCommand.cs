@@ -64,10 +64,10 @@ namespace JetBrains.dotTrace.Reporter.ReporterOptions
     [UsageExamples]
     public static IEnumerable<UsageExample> GetExamples()
     {
-      // Only renders help text; both snapshot paths are the same file here.
+      // Only renders help text.
       yield return new UsageExample(new CompareCommand(
         FileSystemPath.Parse("snapshot1.dtp"),
-        FileSystemPath.Parse("snapshot1.dtp"),
+        FileSystemPath.Parse("snapshot2.dtp"),
         FileSystemPath.Parse("pattern.xml"),
         FileSystemPath.Parse("compare-result.xml"),
         onlyCallCount: false,

@@ -69,10 +69,10 @@ namespace JetBrains.dotTrace.Reporter.ReporterOptions
           addProcessInfo: false),
         "Generate report:");
 
-      // Only renders help text; both snapshot paths are the same file here.
+      // Only renders help text.
       yield return new UsageExample(new DotTraceReporterOptions(
         new CompareCommand(
-          FileSystemPath.Parse("snapshot1.dtp"), FileSystemPath.Parse("snapshot1.dtp"), FileSystemPath.Parse("pattern.xml"),
+          FileSystemPath.Parse("snapshot1.dtp"), FileSystemPath.Parse("snapshot2.dtp"), FileSystemPath.Parse("pattern.xml"),
           FileSystemPath.Parse("compare-result.xml"), onlyCallCount: false, overwrite: false, saveSignature: false),
         addProcessInfo: false),
         "Compare two snapshots:");

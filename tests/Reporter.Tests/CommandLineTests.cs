@@ -80,7 +80,7 @@ namespace JetBrains.dotTrace.Reporter.Tests
       Assert.Contains("Disable checking for updates", help);
       Assert.Matches(@"internal:\s+--log-file=\S+\s+File name for saving logs", help);
       Assert.Contains("Reporter report *.dtp --pattern=pattern.xml --save-to=result.xml", help);
-      Assert.Contains("Reporter compare snapshot1.dtp snapshot1.dtp --pattern=pattern.xml --save-to=compare-result.xml", help);
+      Assert.Contains("Reporter compare snapshot1.dtp snapshot2.dtp --pattern=pattern.xml --save-to=compare-result.xml", help);
       Assert.False(sandbox.Exists("report.xml"));
 
       Assert.Equal(help, sandbox.Run("--help").Output);
